@@ -1,0 +1,73 @@
+using Sellerix.SignalR.DAL.Models;
+using Sellerix.SignalR.DAL.Repository;
+using Sellerix.SignalR.DAL.Repository.Base;
+using Sellerix.SignalR.DAL.Repository.NpgsqlEF.Repositories;
+using Microsoft.AspNetCore.SignalR;
+using Sellerix.Extensions;
+
+namespace Sellerix.SignalR.BaseHub.Hubs;
+
+public static class BaseHubHelper
+{
+    public static async Task Connect(string hubId, string userId, string connectionId, IGroupManager groups, CancellationToken cancellationToken)
+    {
+        // The cache entry is added before any database work, so a failure below leaves the user
+        // marked as connected.
+        ConnectedUserCache.Add(hubId, userId);
+
+        using var signalrRepo = new SignalRRepositoryLibrary();
+
+        // Earlier connections of this user on this hub are dropped, so only the new connection
+        // stays stored.
+        var oldConnections = await signalrRepo.Get<IConnectionRepository>().ByHubUserAllAsync(hubId, userId, cancellationToken);
+
+        if (oldConnections.Any())
+        {
+            signalrRepo.Get<IConnectionRepository>().Remove(oldConnections);
+            // Saved on its own before the new connection is created, so the removal reaches the
+            // database first.
+            await signalrRepo.BaseContext.SaveChangesAsync(cancellationToken);
+        }
+
+        signalrRepo.Get<IConnectionRepository>().Create(hubId, connectionId, userId);
+
+        // Group rows are queued in the same context, so the save after this stores the connection
+        // and group links together.
+        await UpdateGroups(hubId, userId, connectionId, groups, signalrRepo, cancellationToken);
+        await signalrRepo.BaseContext.SaveChangesAsync(cancellationToken);
+    }
+
+    public static async Task Disconnect(string hubId, string userId, string connectionId, CancellationToken cancellationToken)
+    {
+        using var signalrRepo = new SignalRRepositoryLibrary();
+
+        await signalrRepo.Get<IConnectionRepository>().RemoveAsync(hubId, connectionId);
+        // Saved before the check below, otherwise the removed connection would still count as
+        // another tab.
+        await signalrRepo.BaseContext.SaveChangesAsync(cancellationToken);
+
+        //хаб по данному пользователю подключён в других вкладках - не удаляем из кэша
+        if (!await signalrRepo.Get<IConnectionRepository>().ByHubUserAnyAsync(hubId, userId, cancellationToken))
+            ConnectedUserCache.Remove(hubId, userId);
+    }
+
+    public static bool IsInConnectedCache(string hubId, string userId)
+    {
+        return ConnectedUserCache.Contains(hubId, userId);
+    }
+
+    public static string GetHubId(Type type) => type.GetNameWithoutGenericArity();
+
+    private static async Task UpdateGroups(string hubId, string userId, string connectionId, IGroupManager groups, ISignalRRepositoryLibrary
+        signalrRepo, CancellationToken cancellationToken)
+    {
+        var groupUsers = await signalrRepo.Get<IGroupUserRepository>().ByHubUserAllAsync(hubId, userId, cancellationToken);
+
+        foreach (GroupUser groupUser in groupUsers)
+        {
+            // Group names use the "group#" prefix followed by the group-user id.
+            await groups.AddToGroupAsync(connectionId, "group#" + groupUser.Id, cancellationToken);
+            await signalrRepo.Get<IGroupConnectionRepository>().FindOrCreateAsync(hubId, groupUser.Id, connectionId);
+        }
+    }
+}
