@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Logging;
 using Sellerix.Common;
-using Sellerix.DAL.IRepositories.Core;
 using Sellerix.SignalR.BaseHub.Hubs.Interfaces;
 using Sellerix.SignalR.DAL.Models;
 using Sellerix.SignalR.DAL.Repository;
@@ -14,7 +13,7 @@ namespace Sellerix.SignalR.BaseHub.Hubs;
 /// abstract hooks.
 /// </summary>
 public abstract class BaseHubManager<TUserId, TGroupId, TBaseHub>
-                            : IBaseHubManager<TUserId, TGroupId>
+                            : IBaseHubManager<TUserId, TGroupId, byte[]>
                             where TUserId : struct
                             where TBaseHub : BaseHub<TUserId>
 {
