@@ -11,15 +11,12 @@ public static class BaseHubHelper
 {
     public static async Task Connect(string hubId, string userId, string connectionId, IGroupManager groups, CancellationToken cancellationToken)
     {
-        // The cache entry is added before any database work, so a failure below leaves the user
-        // marked as connected.
-        ConnectedUserCache.Add(hubId, userId);
-
         using var signalrRepo = new SignalRRepositoryLibrary();
 
-        // Earlier connections of this user on this hub are dropped, so only the new connection
-        // stays stored.
-        var oldConnections = await signalrRepo.Get<IConnectionRepository>().ByHubUserAllAsync(hubId, userId, cancellationToken);
+        // A stored row with this connection id is dropped, so the new one is no duplicate; the
+        // user's other connections, in other tabs, stay stored.
+        var oldConnections = (await signalrRepo.Get<IConnectionRepository>().ByHubUserAllAsync(hubId, userId, cancellationToken))
+            .Where(c => c.Id == connectionId).ToList();
 
         if (oldConnections.Any())
         {
@@ -35,6 +32,8 @@ public static class BaseHubHelper
         // and group links together.
         await UpdateGroups(hubId, userId, connectionId, groups, signalrRepo, cancellationToken);
         await signalrRepo.BaseContext.SaveChangesAsync(cancellationToken);
+        // Added only after the save, so a failure above leaves the user out of the cache.
+        ConnectedUserCache.Add(hubId, userId);
     }
 
     public static async Task Disconnect(string hubId, string userId, string connectionId, CancellationToken cancellationToken)
@@ -42,13 +41,10 @@ public static class BaseHubHelper
         using var signalrRepo = new SignalRRepositoryLibrary();
 
         await signalrRepo.Get<IConnectionRepository>().RemoveAsync(hubId, connectionId);
-        // Saved before the check below, otherwise the removed connection would still count as
-        // another tab.
         await signalrRepo.BaseContext.SaveChangesAsync(cancellationToken);
 
-        //хаб по данному пользователю подключён в других вкладках - не удаляем из кэша
-        if (!await signalrRepo.Get<IConnectionRepository>().ByHubUserAnyAsync(hubId, userId, cancellationToken))
-            ConnectedUserCache.Remove(hubId, userId);
+        // The entry stays while the user has other tabs open on this server.
+        ConnectedUserCache.Remove(hubId, userId);
     }
 
     public static bool IsInConnectedCache(string hubId, string userId)

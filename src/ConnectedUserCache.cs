@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using Sellerix.Common;
 
 namespace Sellerix.SignalR.BaseHub.Hubs
 {
@@ -14,15 +13,19 @@ namespace Sellerix.SignalR.BaseHub.Hubs
 
         public static void Add(string hubId, string userId)
         {
-            var now = CustomDate.Now;
-            // The stored value is the latest connect time; Math.Max keeps an older write from
-            // replacing a newer one.
-            ConnectedUsers.AddOrUpdate(GetKey(hubId, userId), s => now, (s, i) => Math.Max(i, now));
+            // The stored value counts the user's connections to this process.
+            ConnectedUsers.AddOrUpdate(GetKey(hubId, userId), 1, (s, i) => i + 1);
         }
 
+        /// <summary>
+        /// Removes one connection; the entry goes with the last, unless an Add comes in between.
+        /// </summary>
         public static void Remove(string hubId, string userId)
         {
-            ConnectedUsers.TryRemove(GetKey(hubId, userId), out _);
+            var key = GetKey(hubId, userId);
+            var left = ConnectedUsers.AddOrUpdate(key, 0, (s, i) => i - 1);
+            if (left <= 0)
+                ConnectedUsers.TryRemove(new KeyValuePair<string, int>(key, left));
         }
 
         public static bool Contains(string hubId, string userId)

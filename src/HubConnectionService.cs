@@ -28,9 +28,6 @@ namespace Sellerix.SignalR.BaseHub.Hubs
 
         public async Task Connect(string hubId, string userId, string connectionId, IGroupManager groups, CancellationToken cancellationToken)
         {
-            // The cache is updated before the database work, so the user counts as connected even
-            // if a later step throws.
-            ConnectedUserCache.Add(hubId, userId);
             // The connection row is created only if missing, so a repeated connect for the same
             // connection id adds no duplicate.
             if (!await _connectionRepository.AnyAsync(hubId, connectionId, cancellationToken))
@@ -40,18 +37,18 @@ namespace Sellerix.SignalR.BaseHub.Hubs
             // connection and group rows together.
             await UpdateGroups(hubId, userId, connectionId, groups, cancellationToken);
             await _unitOfWork.SaveChangesAsync(cancellationToken);
+            // The cache is updated only after the save, so a step that throws leaves the user out
+            // of it.
+            ConnectedUserCache.Add(hubId, userId);
         }
 
         public async Task Disconnect(string hubId, string userId, string connectionId, CancellationToken cancellationToken)
         {
-            // The save happens before the check, so the removed connection no longer counts toward
-            // the user's stored connections.
             await _connectionRepository.RemoveAsync(hubId, connectionId);
             await _unitOfWork.SaveChangesAsync(cancellationToken);
             // The user leaves the cache only when no other connection of theirs remains in this
-            // hub.
-            if (!await _connectionRepository.ByHubUserAnyAsync(hubId, userId, cancellationToken))
-                ConnectedUserCache.Remove(hubId, userId);
+            // hub on this server; connections on other server instances keep no entry here.
+            ConnectedUserCache.Remove(hubId, userId);
         }
 
         public static bool IsInConnectedCache(string hubId, string userId)

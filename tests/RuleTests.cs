@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using Sellerix.ByteParser.DataTypes;
 using Sellerix.SignalR.BaseHub.Hubs;
 using Sellerix.SignalR.BaseHub.Hubs.Interfaces;
+using Sellerix.SignalR.DAL.Models;
 using Sellerix.SignalR.DAL.Repository;
 using Xunit;
 
@@ -83,6 +84,26 @@ public class RuleTests
 
         await second.DisposeAsync();
         await TestApp.EventuallyAsync(() => Task.FromResult(!HubConnectionService.IsInConnectedCache("BaseHub", "1201")));
+    }
+
+    [Fact]
+    public async Task ConnectionOnAnotherServerKeepsNoCacheEntryHere()
+    {
+        // The row that another server instance sharing the database stores for its connection.
+        await _app.QueryAsync(db =>
+        {
+            db.Connections.Add(new Connection { HubId = "BaseHub", Id = "elsewhere-1301", UserId = "1301" });
+            return db.SaveChangesAsync();
+        });
+        var client = await _app.ConnectAsync(1301);
+
+        await client.DisposeAsync();
+        await TestApp.EventuallyAsync(() => Task.FromResult(!HubConnectionService.IsInConnectedCache("BaseHub", "1301")));
+
+        // The other server's connection ends too, so a tracked send is stored as missed.
+        await _app.QueryAsync(db => db.Connections.Where(c => c.UserId == "1301").ExecuteDeleteAsync());
+        await _app.PostAsync("/users/1301/events?track=true", "missed");
+        Assert.Equal(1, await _app.QueryAsync(db => db.MissedEvents.CountAsync(m => m.UserId == "1301")));
     }
 
     [Fact]
