@@ -75,10 +75,10 @@ public abstract class BaseHubManager<TUserId, TGroupId, TBaseHub>
     {
         string groupIdString = groupId.ToString();
         string userIdStr = userId.ToString();
-        GroupUser? dd = await _groupUserRepository.FindAsync(HubId, groupIdString, userIdStr, false, cancellationToken);
+        GroupUser? groupUser = await _groupUserRepository.FindAsync(HubId, groupIdString, userIdStr, false, cancellationToken);
         bool isSave = false;
         // A repeated join finds the existing record, so no second group-user record is created.
-        if (dd == null)
+        if (groupUser == null)
         {
             _groupUserRepository.Create(HubId, groupIdString, userIdStr, CustomDate.Now);
             isSave = true;
