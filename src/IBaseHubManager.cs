@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 namespace Sellerix.SignalR.BaseHub.Hubs
 {
     /// <summary>
-    /// Contract only; the shown code gives no threading or delivery guarantees.
+    /// Contract only; it gives no threading or delivery guarantees.
     /// </summary>
     public interface IBaseHubManager
     {

@@ -12,7 +12,7 @@ using Xunit;
 namespace BackEnd.Tests;
 
 /// <summary>
-/// The rules and error paths that the jobs rest on.
+/// The rules and error paths that the features rest on.
 /// </summary>
 [Collection(nameof(TestApp))]
 public class RuleTests

@@ -4,16 +4,16 @@ using Xunit;
 namespace BackEnd.Tests;
 
 /// <summary>
-/// One test a job of the library, through the example app's hub and routes. Each test has its own
-/// user and group ids. Where a client must not receive an event, a later event sent to that client
-/// must come first.
+/// One test for each feature of the library, through the example app's hub and routes. Each test
+/// has its own user and group ids. Where a client must not receive an event, a later event sent to
+/// that client must come first.
 /// </summary>
 [Collection(nameof(TestApp))]
-public class JobTests
+public class FeatureTests
 {
     private readonly TestApp _app;
 
-    public JobTests(TestApp app)
+    public FeatureTests(TestApp app)
     {
         _app = app;
     }
